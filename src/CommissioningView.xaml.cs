@@ -960,7 +960,7 @@ namespace Dali.DcaApp
             }
             catch (Exception ex)
             {
-               (sender as IProgressIndicator).ShowMessageBox(ex.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+               DcaAppMain.Instance.ActiveUI.ShowMessageBox(ex.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
          }
          e.Handled = true;
@@ -989,7 +989,7 @@ namespace Dali.DcaApp
          }
          catch (Exception ex)
          {
-            (sender as IProgressIndicator).ShowMessageBox(ex.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            DcaAppMain.Instance.ActiveUI.ShowMessageBox(ex.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
          }
          e.Handled = true;
       }

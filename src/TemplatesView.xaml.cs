@@ -418,6 +418,7 @@ namespace Dali.DcaApp
             DeviceWrapper theDevice = DataContext as DeviceWrapper;
             TplCmd tplCmd = (dgTemplates.SelectedItem as TplCmd).Clone();
             theDevice.ActiveTemplate.Commands.Add(tplCmd);
+            theDevice.UpdateTplCmdCount(1, false);
             e.Handled = true;
         }
         private void CmdCopy_CanExecute(object sender, CanExecuteRoutedEventArgs e)

@@ -1,0 +1,91 @@
+using System.Globalization;
+using System.Xml;
+using ColorPicker.Base;
+
+namespace Dali.DcaApp
+{
+	#region Class Utils
+	/// <summary>
+	/// Conversions between colour values and the gateway's property data.
+	/// </summary>
+	public static class Utils
+	{
+		#region Public methods
+		/// <summary>
+		/// The colour as property value: the value itself for None, 0xRRGGBB for RGB (0 for null).
+		/// </summary>
+		public static uint ColorToProperty(ColorValue theColor)
+		{
+			if (theColor == null)
+			{
+				return 0;
+			}
+
+			if (theColor.CurrentType == ColorValueType.RGB)
+			{
+				return ((uint)theColor.R << 16) | ((uint)theColor.G << 8) | theColor.B;
+			}
+			return (uint)theColor.Value;
+		}
+
+		/// <summary>
+		/// The extended command that sends a colour of theType: SetValue for None, SetColour for RGB.
+		/// </summary>
+		public static ETSParameters.DeviceExtCommand ToDeviceExtCommand(ColorValueType theType)
+		{
+			return theType == ColorValueType.RGB
+				? ETSParameters.DeviceExtCommand.SetColour
+				: ETSParameters.DeviceExtCommand.SetValue;
+		}
+		#endregion Public methods
+
+		#region Internal methods
+		/// <summary>
+		/// The inverse of ColorToProperty: a colour of theType from its property value.
+		/// </summary>
+		internal static ColorValue PropertyToColor(ColorValueType theType, uint theValue)
+		{
+			if (theType == ColorValueType.RGB)
+			{
+				return new ColorValue((byte)((theValue >> 16) & 0xFF), (byte)((theValue >> 8) & 0xFF), (byte)(theValue & 0xFF));
+			}
+			return new ColorValue((int)theValue);
+		}
+
+		/// <summary>
+		/// Reads an integer attribute (invariant culture); theDefault when it is missing or invalid.
+		/// </summary>
+		internal static int ReadIntAttribute(XmlElement theElement, string theName, int theDefault)
+		{
+			int theValue;
+			return int.TryParse(theElement.GetAttribute(theName), NumberStyles.Integer, CultureInfo.InvariantCulture, out theValue)
+				? theValue
+				: theDefault;
+		}
+
+		/// <summary>
+		/// Reads a colour stored as a type attribute and a value attribute (see WriteColorAttributes).
+		/// </summary>
+		internal static ColorValue ReadColorAttributes(XmlElement theElement, string theTypeName, string theValueName)
+		{
+			uint theValue;
+			if (!uint.TryParse(theElement.GetAttribute(theValueName), NumberStyles.Integer, CultureInfo.InvariantCulture, out theValue))
+			{
+				theValue = 0;
+			}
+			return PropertyToColor((ColorValueType)ReadIntAttribute(theElement, theTypeName, 0), theValue);
+		}
+
+		/// <summary>
+		/// Writes a colour as a type attribute (number) and a value attribute (as ColorToProperty).
+		/// </summary>
+		internal static void WriteColorAttributes(XmlElement theElement, string theTypeName, string theValueName, ColorValue theColor)
+		{
+			ColorValueType theType = theColor != null ? theColor.CurrentType : ColorValueType.None;
+			theElement.SetAttribute(theTypeName, ((int)theType).ToString(CultureInfo.InvariantCulture));
+			theElement.SetAttribute(theValueName, ColorToProperty(theColor).ToString(CultureInfo.InvariantCulture));
+		}
+		#endregion Internal methods
+	}
+	#endregion Class Utils
+}
