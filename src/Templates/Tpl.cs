@@ -142,11 +142,6 @@ namespace Dali.DcaApp.Templates
 		/// </summary>
 		public void SetMember(int theIndex, bool? theValue)
 		{
-			if (theIndex < 0 || theIndex > 15)
-			{
-				throw new ArgumentOutOfRangeException("theIndex");
-			}
-
 			ushort newMembers = theValue == true
 				? (ushort)(mMembers | (1 << theIndex))
 				: (ushort)(mMembers & ~(1 << theIndex));
@@ -247,10 +242,7 @@ namespace Dali.DcaApp.Templates
 				mCommands.Add(theCmd);
 			}
 
-			if (theDevice != null)
-			{
-				theDevice.UpdateTplCmdCount(mCommands.Count - oldCount, false);
-			}
+			theDevice.UpdateTplCmdCount(mCommands.Count - oldCount, false);
 		}
 		#endregion Public methods
 
