@@ -41,18 +41,6 @@ namespace Dali.DcaApp
 
 		#region Internal methods
 		/// <summary>
-		/// The inverse of ColorToProperty: a colour of theType from its property value.
-		/// </summary>
-		internal static ColorValue PropertyToColor(ColorValueType theType, uint theValue)
-		{
-			if (theType == ColorValueType.RGB)
-			{
-				return new ColorValue((byte)((theValue >> 16) & 0xFF), (byte)((theValue >> 8) & 0xFF), (byte)(theValue & 0xFF));
-			}
-			return new ColorValue((int)theValue);
-		}
-
-		/// <summary>
 		/// Reads an integer attribute (invariant culture); theDefault when it is missing or invalid.
 		/// </summary>
 		internal static int ReadIntAttribute(XmlElement theElement, string theName, int theDefault)
@@ -61,29 +49,6 @@ namespace Dali.DcaApp
 			return int.TryParse(theElement.GetAttribute(theName), NumberStyles.Integer, CultureInfo.InvariantCulture, out theValue)
 				? theValue
 				: theDefault;
-		}
-
-		/// <summary>
-		/// Reads a colour stored as a type attribute and a value attribute (see WriteColorAttributes).
-		/// </summary>
-		internal static ColorValue ReadColorAttributes(XmlElement theElement, string theTypeName, string theValueName)
-		{
-			uint theValue;
-			if (!uint.TryParse(theElement.GetAttribute(theValueName), NumberStyles.Integer, CultureInfo.InvariantCulture, out theValue))
-			{
-				theValue = 0;
-			}
-			return PropertyToColor((ColorValueType)ReadIntAttribute(theElement, theTypeName, 0), theValue);
-		}
-
-		/// <summary>
-		/// Writes a colour as a type attribute (number) and a value attribute (as ColorToProperty).
-		/// </summary>
-		internal static void WriteColorAttributes(XmlElement theElement, string theTypeName, string theValueName, ColorValue theColor)
-		{
-			ColorValueType theType = theColor != null ? theColor.CurrentType : ColorValueType.None;
-			theElement.SetAttribute(theTypeName, ((int)theType).ToString(CultureInfo.InvariantCulture));
-			theElement.SetAttribute(theValueName, ColorToProperty(theColor).ToString(CultureInfo.InvariantCulture));
 		}
 		#endregion Internal methods
 	}

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Xml;
+using ColorPicker.Base;
 using Dali.DcaApp.Localization;
 using Dali.DcaApp.Templates;
 
@@ -115,7 +116,7 @@ namespace Dali.DcaApp.Scenes
 				XmlElement itemElem = theDoc.CreateElement(XML_ITEM);
 				itemElem.SetAttribute("Group", theItem.ItemIndex.ToString(CultureInfo.InvariantCulture));
 				itemElem.SetAttribute("Value", theItem.Value.ToString(CultureInfo.InvariantCulture));
-				Utils.WriteColorAttributes(itemElem, "ColorType", "Color", theItem.ColorValue);
+				itemElem.SetAttribute("Color", theItem.ColorValue.ToString());
 				itemElem.SetAttribute("SettingFlag", ((int)theItem.SettingFlag).ToString(CultureInfo.InvariantCulture));
 				sceneElem.AppendChild(itemElem);
 			}
@@ -153,7 +154,7 @@ namespace Dali.DcaApp.Scenes
 				SceneItem theItem = new SceneItem();
 				theItem.Item = theDevice.Groups[groupIndex];
 				theItem.Value = (byte)Utils.ReadIntAttribute(itemElem, "Value", 0);
-				theItem.ColorValue = Utils.ReadColorAttributes(itemElem, "ColorType", "Color");
+				theItem.ColorValue = (ColorValue)TypeDescriptor.GetConverter(typeof(ColorValue)).ConvertFromInvariantString(itemElem.GetAttribute("Color"));
 				theItem.SettingFlag = (SettingFlags)Utils.ReadIntAttribute(itemElem, "SettingFlag", 0);
 				mItems.Add(theItem);
 			}

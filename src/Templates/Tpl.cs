@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml;
+using ColorPicker.Base;
 using Dali.DcaApp.Localization;
 
 namespace Dali.DcaApp.Templates
@@ -195,7 +196,7 @@ namespace Dali.DcaApp.Templates
 				XmlElement cmdElem = theDoc.CreateElement(XML_COMMAND);
 				cmdElem.SetAttribute("Time", theCmd.CmdTime.ToString("c", CultureInfo.InvariantCulture));
 				cmdElem.SetAttribute("Func", ((byte)theCmd.CmdFunc).ToString(CultureInfo.InvariantCulture));
-				Utils.WriteColorAttributes(cmdElem, "ValueType", "Value", theCmd.CmdValue);
+				cmdElem.SetAttribute("Value", theCmd.CmdValue.ToString());
 				cmdElem.SetAttribute("ValueFade", ((byte)theCmd.CmdFadeTime.VFadeTime).ToString(CultureInfo.InvariantCulture));
 				cmdElem.SetAttribute("ColourFade", ((byte)theCmd.CmdFadeTime.CFadeTime).ToString(CultureInfo.InvariantCulture));
 				cmdElem.SetAttribute("Weekdays", ((byte)theCmd.CmdWeekdays).ToString(CultureInfo.InvariantCulture));
@@ -235,7 +236,7 @@ namespace Dali.DcaApp.Templates
 				{
 					theCmd.CmdTime = theTime;
 				}
-				theCmd.CmdValue = Utils.ReadColorAttributes(cmdElem, "ValueType", "Value");
+				theCmd.CmdValue = (ColorValue)TypeDescriptor.GetConverter(typeof(ColorValue)).ConvertFromInvariantString(cmdElem.GetAttribute("Value"));
 				theCmd.setFadeTime((ValueFadeIn)Utils.ReadIntAttribute(cmdElem, "ValueFade", 0));
 				theCmd.setFadeTime((ColourFadeIn)Utils.ReadIntAttribute(cmdElem, "ColourFade", 0));
 				theCmd.setWeekdays(Utils.ReadIntAttribute(cmdElem, "Weekdays", 0));
