@@ -84,14 +84,15 @@ namespace Dali.DcaApp.Tests
 			Assert.True(dev.HasDirtyScene);
 		}
 
-		/// <summary>Jobs: Download (TransmitSceneData) then Test (ExecuteSceneTest); Test before any download is refused.</summary>
+		/// <summary>Jobs: Download (TransmitSceneData) then Test (ExecuteSceneTest), which keeps a KeepValue item's level; Test before any download is refused.</summary>
 		[Fact]
 		public void DownloadThenTest_PutsStoredLevelOnGroupBallasts()
 		{
-			GatewayFixture fixture = Commissioned(new[] { 0, 1 }, false, false);
+			GatewayFixture fixture = Commissioned(new[] { 0, 1 }, false, true);
 			DeviceWrapper dev = fixture.Device;
 			dev.ActiveScene = dev.Scenes[3];
 			dev.ActiveScene.Items.Add(new SceneItem { Item = dev.Groups[0], Value = 200 });
+			dev.ActiveScene.Items.Add(new SceneItem { Item = dev.Groups[1], Value = 80, ColorValue = new ColorValue(0, 0, 255), SettingFlag = SettingFlags.KeepValue });
 
 			Assert.False(TestScene(dev));
 			Assert.Equal(0, fixture.Gateway.Ballasts[0].Level);
@@ -103,6 +104,7 @@ namespace Dali.DcaApp.Tests
 			Assert.True(TestScene(dev));
 			Assert.Equal(200, fixture.Gateway.Ballasts[0].Level);
 			Assert.Equal(0, fixture.Gateway.Ballasts[1].Level);
+			Assert.Equal(0x0000FFu, fixture.Gateway.Ballasts[1].Colour);
 		}
 
 		/// <summary>Job: Apply settings (ApplySceneSettings) with SetBoth, KeepValue and KeepColor on a colour item.</summary>
