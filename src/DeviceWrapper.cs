@@ -227,10 +227,11 @@ namespace Dali.DcaApp
 		public void Synchronize(DeviceConnection theConnection, IProgressIndicator theProgress)
 		{
 			string text = XmlLangDictionary.Get("PROGRESS_SYNC", "Synchronizing...");
+			List<DevECG> before = AllDeviceEcgs();
 			for (int address = 0; address < ECG_COUNT; address++)
 			{
 				byte[] info = theConnection.ReadProperty(ETSParameters.PID_ECG_INFO, address);
-				DevECG known = FindDeviceEcg(address);
+				DevECG known = before.FirstOrDefault(theDeviceEcg => theDeviceEcg.Index == address);
 				if (info[0] != 0)
 				{
 					if (known == null)
@@ -368,11 +369,6 @@ namespace Dali.DcaApp
 			{
 				return DeviceECGs.Concat(ECGs.Where(theEcg => theEcg.IsAssigned).Select(theEcg => theEcg.DeviceEcg)).ToList();
 			}
-		}
-
-		private DevECG FindDeviceEcg(int theAddress)
-		{
-			return AllDeviceEcgs().FirstOrDefault(theDeviceEcg => theDeviceEcg.Index == theAddress);
 		}
 
 		/// <summary>
