@@ -34,13 +34,6 @@ namespace ColorPicker.Base
 
 		#region Construction
 		/// <summary>
-		/// The plain number 0.
-		/// </summary>
-		public ColorValue() : this(0)
-		{
-		}
-
-		/// <summary>
 		/// The plain number theValue.
 		/// </summary>
 		public ColorValue(int theValue)
@@ -141,22 +134,6 @@ namespace ColorPicker.Base
 		public override int GetHashCode()
 		{
 			return HashCode.Combine(mType, mValue);
-		}
-
-		/// <summary>
-		/// Value equality (null equals null).
-		/// </summary>
-		public static bool operator ==(ColorValue theLeft, ColorValue theRight)
-		{
-			return ReferenceEquals(theLeft, null) ? ReferenceEquals(theRight, null) : theLeft.Equals(theRight);
-		}
-
-		/// <summary>
-		/// Value inequality.
-		/// </summary>
-		public static bool operator !=(ColorValue theLeft, ColorValue theRight)
-		{
-			return !(theLeft == theRight);
 		}
 		#endregion Public methods
 	}

@@ -48,7 +48,7 @@ namespace Ets
 		public int Count => mItems.Count;
 
 		/// <summary>
-		/// The block named theName (null when missing); setting adds or replaces it (null removes it).
+		/// The block named theName (null when missing); setting adds or replaces it.
 		/// </summary>
 		public BinaryData this[string theName]
 		{
@@ -59,14 +59,7 @@ namespace Ets
 			}
 			set
 			{
-				if (value == null)
-				{
-					mItems.Remove(theName);
-				}
-				else
-				{
-					mItems[theName] = value;
-				}
+				mItems[theName] = value;
 			}
 		}
 		#endregion Properties
