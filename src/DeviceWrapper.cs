@@ -267,7 +267,8 @@ namespace Dali.DcaApp
 		}
 
 		/// <summary>
-		/// Writes all device data to the gateway over one connection.
+		/// Writes all device data to the gateway over one connection and has it program the
+		/// scenes and templates.
 		/// </summary>
 		public void Restore(IProgressIndicator theProgress)
 		{
@@ -276,6 +277,14 @@ namespace Dali.DcaApp
 				Commissioning(connection, theProgress);
 				WriteScenes(connection, theProgress, true);
 				WriteTemplates(connection, theProgress);
+				if (SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.SceneSync }, connection))
+				{
+					WaitForAnswer(connection, 180, theProgress, XmlLangDictionary.Get("PROGRESS_PROGSCENE", "Programming scene...{0}"));
+				}
+				if (SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.ColorSync }, connection))
+				{
+					WaitForAnswer(connection, 180, theProgress, XmlLangDictionary.Get("PROGRESS_PROGTPL", "Programming template...{0}"));
+				}
 			}
 		}
 
@@ -310,20 +319,11 @@ namespace Dali.DcaApp
 
 		/// <summary>
 		/// Assigns the device ECG to the planned ECG; a device ECG it had before goes back to
-		/// DeviceECGs, and another ECG that had this device ECG loses it.
+		/// DeviceECGs.
 		/// </summary>
 		public void AssignEcg(ECG theEcg, DevECG theDeviceEcg)
 		{
-			if (theEcg.DeviceEcg == theDeviceEcg)
-			{
-				return;
-			}
 			UnassignEcg(theEcg);
-			ECG holder = ECGs.FirstOrDefault(theOther => theOther.DeviceEcg == theDeviceEcg);
-			if (holder != null)
-			{
-				holder.DeviceEcg = null;
-			}
 			lock (DeviceECGs)
 			{
 				DeviceECGs.Remove(theDeviceEcg);
@@ -400,7 +400,7 @@ namespace Dali.DcaApp
 				List<byte> data = new List<byte> { (byte)scene.FadeTime };
 				foreach (SceneItem item in scene.Items)
 				{
-					bool isRgb = item.ColorValue != null && item.ColorValue.CurrentType == ColorValueType.RGB;
+					bool isRgb = item.ColorValue.CurrentType == ColorValueType.RGB;
 					data.Add((byte)item.ItemIndex);
 					data.Add(item.Value);
 					data.Add(isRgb ? item.ColorValue.R : (byte)0);
@@ -557,20 +557,6 @@ namespace Dali.DcaApp
 				}
 			}
 			theProgress.ShowProgress(100, null);
-		}
-
-		/// <summary>
-		/// Loads the data that Save kept in the host's binary data, when there is any.
-		/// </summary>
-		public void Initialize(IProgressIndicator theProgress)
-		{
-			Ets.BinaryData store = BaseDevice.BinaryDatas[BACKUP_STORE];
-			if (store != null && store.Data != null)
-			{
-				XmlDocument doc = new XmlDocument();
-				doc.LoadXml(Encoding.Unicode.GetString(store.Data));
-				Initialize(doc.DocumentElement, theProgress);
-			}
 		}
 
 		/// <summary>

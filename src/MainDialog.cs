@@ -159,7 +159,7 @@ namespace Dali.DcaApp
 				var device = vm.ActiveDevice;
 				if (device != null)
 				{
-					device.Initialize((IProgressIndicator) vm);
+					LoadProjectData(worker, param);
 				}
 
 			};

@@ -12,15 +12,10 @@ namespace Dali.DcaApp
 	{
 		#region Public methods
 		/// <summary>
-		/// The colour as property value: the value itself for None, 0xRRGGBB for RGB (0 for null).
+		/// The colour as property value: the value itself for None, 0xRRGGBB for RGB.
 		/// </summary>
 		public static uint ColorToProperty(ColorValue theColor)
 		{
-			if (theColor == null)
-			{
-				return 0;
-			}
-
 			if (theColor.CurrentType == ColorValueType.RGB)
 			{
 				return ((uint)theColor.R << 16) | ((uint)theColor.G << 8) | theColor.B;

@@ -66,8 +66,8 @@ namespace Dali.DcaApp
 		}
 
 		/// <summary>
-		/// Edit on first click: focuses the cell, selects it (or its row), and begins editing
-		/// when the cell is not read-only and not already editing.
+		/// Edit on first click: focuses the cell and selects it (or its row); the DataGrid then
+		/// begins editing on the same press unless a button or check box in the cell takes it.
 		/// </summary>
 		public static void DataCell1ClickEdit(DataGrid theGrid, DataGridCell theCell, MouseButtonEventArgs theArgs)
 		{
@@ -92,11 +92,6 @@ namespace Dali.DcaApp
 				{
 					row.IsSelected = true;
 				}
-			}
-
-			if (!theCell.IsReadOnly)
-			{
-				theGrid.BeginEdit(theArgs);
 			}
 		}
 		#endregion Public methods

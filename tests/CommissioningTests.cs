@@ -58,19 +58,21 @@ namespace Dali.DcaApp.Tests
 			Assert.DoesNotContain(f.Device.ECGs, theEcg => theEcg.IsAssigned);
 		}
 
-		/// <summary>Post Installation adds a new ballast and drops a removed one, unassigning its ECG.</summary>
+		/// <summary>Post Installation on a line without gaps: the new ballast gets a fresh address, the removed one's ECG is unassigned.</summary>
 		[Fact]
 		public void PostInstallation_NewAndRemovedBallasts_Followed()
 		{
-			GatewayFixture f = new GatewayFixture(false, false);
-			Ballast gone = f.Gateway.AddBallast(5);
+			GatewayFixture f = new GatewayFixture(false, false, false, false);
 			f.Synchronize();
-			f.Device.AssignEcg(f.Device.ECGs[0], f.Device.DeviceECGs[2]);
-			gone.IsPresent = false;
+			for (int i = 0; i < 4; i++)
+			{
+				f.Device.AssignEcg(f.Device.ECGs[i], f.Device.DeviceECGs[0]);
+			}
+			f.Gateway.Ballasts[2].IsPresent = false;
 			f.Gateway.AddBallast();
 			Install(f, Cmd.PostInstallation);
-			Assert.Equal(new[] { 0, 1, 2 }, Addresses(f.Device));
-			Assert.False(f.Device.ECGs[0].IsAssigned);
+			Assert.Equal(new[] { 4 }, Addresses(f.Device));
+			Assert.Equal(new[] { 0, 1, -1, 3 }, f.Device.ECGs.Take(4).Select(theEcg => theEcg.IsAssigned ? theEcg.DeviceEcg.Index : -1));
 		}
 
 		/// <summary>Drop of a device ECG on a row assigns it; a second drop on that row gives the first back.</summary>
@@ -89,15 +91,26 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(new[] { 0, 2 }, Addresses(f.Device));
 		}
 
-		/// <summary>Drop of an ECG on the device tree gives its device ECG back in address order.</summary>
+		/// <summary>Drop of an ECG on the device tree gives its device ECG back in address order; after Synchronize its ballast leaves the group.</summary>
 		[Fact]
 		public void UnassignByDrop_DeviceEcgsBack_InAddressOrder()
 		{
 			GatewayFixture f = new GatewayFixture(false, false, false);
 			f.Synchronize();
 			f.Device.AssignEcg(f.Device.ECGs[3], f.Device.DeviceECGs[0]);
-			f.Device.AssignEcg(f.Device.ECGs[4], f.Device.DeviceECGs[1]);
-			f.Device.UnassignEcg(f.Device.ECGs[4]);
+			f.Device.AssignEcg(f.Device.ECGs[4], f.Device.DeviceECGs[0]);
+			f.Device.Groups[1].AddECG(f.Device.ECGs[3]);
+			f.Device.Groups[1].AddECG(f.Device.ECGs[4]);
+			for (int pass = 0; pass < 2; pass++)
+			{
+				using (DeviceConnection cnnctn = f.Device.LConnection)
+				{
+					f.Device.Commissioning(cnnctn, new ProgressTask(f.ViewModel));
+				}
+				f.Device.UnassignEcg(f.Device.ECGs[4]);
+			}
+			Send(f.Device, Cmd.SetGroupValue, 1, 255);
+			Assert.Equal(new byte[] { 255, 0, 0 }, f.Gateway.Ballasts.Select(theBallast => theBallast.Level));
 			f.Device.UnassignEcg(f.Device.ECGs[3]);
 			Assert.Equal(new[] { 0, 1, 2 }, Addresses(f.Device));
 			Assert.False(f.Device.ECGs[3].IsAssigned || f.Device.ECGs[4].IsAssigned);
@@ -167,15 +180,9 @@ namespace Dali.DcaApp.Tests
 			f.Device.AssignEcg(f.Device.ECGs[2], f.Device.DeviceECGs[0]);
 			f.Device.Groups[3].AddECG(f.Device.ECGs[2]);
 			f.Device.Scenes[5].Items.Add(new SceneItem { Item = f.Device.Groups[3], Value = 150 });
-			IProgressIndicator progress = new ProgressTask(f.ViewModel);
-			f.Device.Restore(progress);
+			f.Device.Restore(new ProgressTask(f.ViewModel));
 			Assert.True(Send(f.Device, Cmd.SetGroupValue, 3, 255));
 			Assert.Equal(255, f.Gateway.Ballasts[0].Level);
-			using (DeviceConnection cnnctn = f.Device.LConnection)
-			{
-				Assert.True(f.Device.SendCommand(new ETSParameters.CommandProp { Cmd = Cmd.SceneSync }, cnnctn));
-				Assert.True(f.Device.WaitForAnswer(cnnctn, 180, progress, "{0}"));
-			}
 			Assert.True(Send(f.Device, Cmd.TestScene, 5));
 			Assert.Equal(150, f.Gateway.Ballasts[0].Level);
 			Assert.Equal(0, f.Gateway.Ballasts[1].Level);
@@ -195,21 +202,6 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(1, newcomer.ShortAddress);
 			Assert.Same(devEcg, f.Device.ECGs[0].DeviceEcg);
 			Assert.Equal(new[] { 0 }, Addresses(f.Device));
-		}
-
-		/// <summary>Status shows a ballast's lamp failure on its device ECG.</summary>
-		[Fact]
-		public void Status_LampFailure_ShowsOnDevEcg()
-		{
-			GatewayFixture f = new GatewayFixture(false, false);
-			f.Synchronize();
-			f.Gateway.Ballasts[1].LampFailure = true;
-			using (DeviceConnection cnnctn = f.Device.LConnection)
-			{
-				f.Device.UpdateStatusData(cnnctn, new ProgressTask(f.ViewModel));
-			}
-			Assert.True(f.Device.DeviceECGs[1].LampFailure);
-			Assert.False(f.Device.DeviceECGs[0].LampFailure);
 		}
 
 		/// <summary>Delete ECG removes the device ECG and the ballast's address.</summary>

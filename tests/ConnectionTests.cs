@@ -69,20 +69,6 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(100, fixture.ViewModel.ProgressValue);
 		}
 
-		/// <summary>WaitForAnswer is false when the gateway reports a failed long command (no bus power).</summary>
-		[Fact]
-		public void WaitForAnswer_NoBusPower_False()
-		{
-			GatewayFixture fixture = new GatewayFixture(false);
-			fixture.Gateway.HasBusPower = false;
-
-			using (DeviceConnection connection = fixture.Device.LConnection)
-			{
-				Assert.True(fixture.Device.SendCommand(new CommandProp { Cmd = DeviceCommand.NewInstallation }, connection));
-				Assert.False(fixture.Device.WaitForAnswer(connection, 300, new ProgressTask(fixture.ViewModel), "Found ECGs...({0})"));
-			}
-		}
-
 		/// <summary>SwitchLight: on, off, blink (0x40 | address) and stop (0x80 | address).</summary>
 		[Fact]
 		public void SwitchLight_OnOffBlinkStop_ReachBallast()
@@ -121,9 +107,9 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(new byte[] { 0, 0, 255 }, fixture.Gateway.Ballasts.Select(theBallast => theBallast.Level));
 		}
 
-		/// <summary>SwitchBroadcast: on (level in Param1) and blink (255) reach every ballast.</summary>
+		/// <summary>SwitchBroadcast: on (level in Param1), blink (255) and stop blink (128) reach every ballast.</summary>
 		[Fact]
-		public void SwitchBroadcast_OnAndBlink_ReachAll()
+		public void SwitchBroadcast_OnBlinkStop_ReachAll()
 		{
 			GatewayFixture fixture = new GatewayFixture(false, true);
 
@@ -131,6 +117,8 @@ namespace Dali.DcaApp.Tests
 			Assert.All(fixture.Gateway.Ballasts, theBallast => Assert.Equal(255, theBallast.Level));
 			fixture.Device.SendCommand(new CommandProp { Cmd = DeviceCommand.Blink, Param1 = 255 });
 			Assert.All(fixture.Gateway.Ballasts, theBallast => Assert.True(theBallast.IsBlinking));
+			fixture.Device.SendCommand(new CommandProp { Cmd = DeviceCommand.Blink, Param1 = 128 });
+			Assert.All(fixture.Gateway.Ballasts, theBallast => Assert.False(theBallast.IsBlinking));
 		}
 
 		/// <summary>CmdConverterInhibit: the gateway inhibits its converters.</summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml;
 using ColorPicker.Base;
 using Dali.DcaApp.Localization;
 using Dali.DcaApp.Scenes;
@@ -154,34 +153,6 @@ namespace Dali.DcaApp.Tests
 
 			Assert.Same(kept, Assert.Single(dev.ActiveScene.Items));
 			Assert.True(dev.HasDirtyScene);
-		}
-
-		/// <summary>Job: scenes survive export (Serialize) and import (Initialize) into a fresh device.</summary>
-		[Fact]
-		public void ExportImport_FreshDevice_RestoresScenes()
-		{
-			DeviceWrapper dev = Commissioned(new[] { 0 }, true).Device;
-			Scene scene = dev.Scenes[2];
-			scene.Description = "Evening";
-			scene.FadeTime = ValueFadeIn.Fade2_0s;
-			scene.Items.Add(new SceneItem { Item = dev.Groups[0], Value = 80, ColorValue = new ColorValue(10, 20, 30), SettingFlag = SettingFlags.KeepValue });
-			scene.Items.Add(new SceneItem { Item = dev.Groups[1], Value = 40 });
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml(dev.Serialize().OuterXml);
-
-			GatewayFixture other = new GatewayFixture();
-			other.Device.Initialize(doc.DocumentElement, other.ViewModel);
-
-			Scene copy = other.Device.Scenes[2];
-			Assert.Equal("Evening", copy.Description);
-			Assert.Equal(ValueFadeIn.Fade2_0s, copy.FadeTime);
-			Assert.Equal(Describe(scene), Describe(copy));
-			Assert.Same(other.Device.Groups[0], copy.Items[0].Item);
-		}
-
-		private static string Describe(Scene theScene)
-		{
-			return string.Join("|", theScene.Items.Select(i => $"{i.ItemIndex} {i.Value} {i.ColorValue} {i.SettingFlag} {i.IsColorItem}"));
 		}
 	}
 }

@@ -2,7 +2,9 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using System.Xml;
 using ColorPicker.Base;
 using Dali.DcaApp.Localization;
 using Dali.DcaApp.Scenes;
@@ -13,7 +15,7 @@ namespace Dali.DcaApp.Tests
 {
 	public class StartTests
 	{
-		/// <summary>Open, change, Close (Save) and open again: the device data comes back from BinaryDatas.</summary>
+		/// <summary>Open, change, Close (Save) and open again: the device data comes back from BinaryDatas, loaded as LoadProjectData does.</summary>
 		[Fact]
 		public void SaveAndOpen_RestoresEcgsGroupsScenesTemplates()
 		{
@@ -35,8 +37,9 @@ namespace Dali.DcaApp.Tests
 
 			device.Save();
 			DeviceWrapper reopened = new DeviceWrapper(fixture.BaseDevice);
-			DaliDcaVM vm = new DaliDcaVM(reopened);
-			reopened.Initialize((IProgressIndicator)vm);
+			XmlDocument doc = new XmlDocument();
+			doc.InnerXml = Encoding.Unicode.GetString(fixture.BaseDevice.BinaryDatas[DeviceWrapper.BACKUP_STORE].Data);
+			reopened.Initialize(doc.DocumentElement, new ProgressTask(new DaliDcaVM(reopened)));
 
 			Assert.Equal(1, reopened.ECGs[3].DeviceEcg.Index);
 			Assert.True(reopened.ECGs[3].DeviceEcg.IsColorCapable);

@@ -94,14 +94,6 @@ namespace Dali.DcaApp.Scenes
 
 		#region Public methods
 		/// <summary>
-		/// The scene's description.
-		/// </summary>
-		public override string ToString()
-		{
-			return Description;
-		}
-
-		/// <summary>
 		/// The scene as an element "Scene" with one child element per entry.
 		/// </summary>
 		public XmlElement ToXml(XmlDocument theDoc)

@@ -108,7 +108,7 @@ namespace Dali.DcaApp.Scenes
 			{
 				Group theGroup = mItem as Group;
 				return theGroup != null &&
-					theGroup.ECGs.Any(theEcg => theEcg.IsAssigned && theEcg.DeviceEcg != null && theEcg.DeviceEcg.IsColorCapable);
+					theGroup.ECGs.Any(theEcg => theEcg.IsAssigned && theEcg.DeviceEcg.IsColorCapable);
 			}
 		}
 		#endregion Properties

@@ -131,14 +131,6 @@ namespace Dali.DcaApp.Templates
 
 		#region Public methods
 		/// <summary>
-		/// The template's description.
-		/// </summary>
-		public override string ToString()
-		{
-			return Description;
-		}
-
-		/// <summary>
 		/// Makes group theIndex a member when theValue is true, else removes it.
 		/// </summary>
 		public void SetMember(int theIndex, bool? theValue)

@@ -1,5 +1,6 @@
 // Stand-in for a DALI ballast (ECG) on the gateway's simulated line: its address, presence,
-// capabilities and the state the gateway's commands change.
+// capabilities and the state the gateway's commands change. Its group is the gateway's: that of
+// the ECG entry (ECG_CONFIG) that names its address.
 namespace Ets
 {
 	#region Class Ballast
@@ -9,7 +10,7 @@ namespace Ets
 	public class Ballast
 	{
 		/// <summary>
-		/// Short address or group value meaning "none".
+		/// Short address meaning "none".
 		/// </summary>
 		public const int NO_ADDRESS = 0xFF;
 
@@ -47,11 +48,6 @@ namespace Ets
 		/// True when the lamp has failed.
 		/// </summary>
 		public bool LampFailure { get; set; }
-
-		/// <summary>
-		/// DALI group 0..15, or NO_ADDRESS.
-		/// </summary>
-		public int Group { get; set; } = NO_ADDRESS;
 	}
 	#endregion Class Ballast
 }

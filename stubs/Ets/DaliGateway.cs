@@ -42,6 +42,7 @@ namespace Ets
 		private readonly object mLock = new object();
 		private readonly byte[][] mPendingScenes = new byte[MAX_SCENES][];
 		private readonly byte[][] mPendingTemplates = new byte[MAX_TEMPLATES][];
+		private readonly byte[][] mEcgConfig = new byte[MAX_ADDRESSES][];
 		private byte[] mAnswer = { STATE_DONE, 0, 0 };
 		#endregion Attributes
 
@@ -97,10 +98,6 @@ namespace Ets
 		/// <summary>Writes a property; true when the gateway accepts the data.</summary>
 		public bool WriteProperty(int thePropertyId, int theIndex, byte[] theData)
 		{
-			if (theData == null)
-			{
-				return false;
-			}
 			lock (mLock)
 			{
 				switch (thePropertyId)
@@ -110,12 +107,7 @@ namespace Ets
 					case PROP_COMMAND_EXT:
 						return theIndex == 0 && theData.Length >= 8 && HasBusPower && ExecuteExtCommand(theData);
 					case PROP_ECG_CONFIG:
-						if (theIndex < 0 || theIndex >= MAX_ADDRESSES || theData.Length < 2)
-						{
-							return false;
-						}
-						AtAddress(theData[0]).ToList().ForEach(b => b.Group = theData[1]);
-						return true;
+						return Store(mEcgConfig, theIndex, theData, 2);
 					case PROP_SCENE:
 						return Store(mPendingScenes, theIndex, theData, 1);
 					case PROP_TEMPLATE:
@@ -187,7 +179,7 @@ namespace Ets
 			// Bit g of the mask selects group g.
 			int mask = theData[1] == TARGET_GROUP_MASK ? theData[6] | theData[7] << 8
 			         : theData[6] < MAX_GROUPS ? 1 << theData[6] : 0;
-			var members = Present(Ballasts.Where(b => IsGroup(b.Group) && (mask & 1 << b.Group) != 0));
+			var members = Present(Enumerable.Range(0, MAX_GROUPS).Where(g => (mask & 1 << g) != 0).SelectMany(InGroup));
 			switch (theData[0])
 			{
 				case EXT_SET_VALUE:
@@ -224,9 +216,9 @@ namespace Ets
 		private int NewInstallation()
 		{
 			int next = 0;
+			Array.Clear(mEcgConfig);
 			foreach (var ballast in Ballasts)
 			{
-				ballast.Group = Ballast.NO_ADDRESS;
 				ballast.ShortAddress = ballast.IsPresent && next < MAX_ADDRESSES ? next++ : Ballast.NO_ADDRESS;
 			}
 			return next;
@@ -235,7 +227,6 @@ namespace Ets
 		private bool PostInstallation()
 		{
 			var removed = Ballasts.Where(b => !b.IsPresent && IsAddress(b.ShortAddress)).ToList();
-			removed.ForEach(Unaddress);
 			int found = 0;
 			foreach (var ballast in Ballasts.Where(b => b.IsPresent && !IsAddress(b.ShortAddress)))
 			{
@@ -247,6 +238,7 @@ namespace Ets
 				ballast.ShortAddress = free;
 				found++;
 			}
+			removed.ForEach(Unaddress);
 			return Answer(removed.Count, found);
 		}
 
@@ -258,7 +250,6 @@ namespace Ets
 			for (int i = 0; i < replaced; i++)
 			{
 				newcomers[i].ShortAddress = missing[i].ShortAddress;
-				newcomers[i].Group = missing[i].Group;
 				Unaddress(missing[i]);
 			}
 			return replaced;
@@ -338,14 +329,15 @@ namespace Ets
 
 		private IEnumerable<Ballast> AtAddress(int theAddress) => Ballasts.Where(b => IsAddress(theAddress) && b.ShortAddress == theAddress);
 
-		private IEnumerable<Ballast> InGroup(int theGroup) => Ballasts.Where(b => IsGroup(theGroup) && b.Group == theGroup);
+		/// <summary>The ballasts that an ECG entry names, with that entry's group.</summary>
+		private IEnumerable<Ballast> InGroup(int theGroup) =>
+			mEcgConfig.Where(e => e != null && e[1] == theGroup && IsGroup(theGroup)).SelectMany(e => AtAddress(e[0])).Distinct();
 
 		private static List<Ballast> Present(IEnumerable<Ballast> theBallasts) => theBallasts.Where(b => b.IsPresent).ToList();
 
 		private static void Unaddress(Ballast theBallast)
 		{
 			theBallast.ShortAddress = Ballast.NO_ADDRESS;
-			theBallast.Group = Ballast.NO_ADDRESS;
 		}
 
 		private static bool SetLevel(List<Ballast> theBallasts, byte theLevel)
