@@ -28,8 +28,8 @@ namespace Dali.DcaApp
       public static readonly Command CmdConverterInhibit = Command.Create("CmdConverterInhibit", ModifierKeys.None, Key.None);
 
       /// <summary>
-      /// Screen position where the last left press happened; a drag starts only once the pointer
-      /// moves beyond the system drag distance from here.
+      /// Screen position where the last left or right press happened; a drag starts only once the
+      /// pointer moves beyond the system drag distance from here.
       /// </summary>
       private Point mStartPoint;
       /// <summary>
@@ -71,18 +71,21 @@ namespace Dali.DcaApp
          }
 
          dataGrid1.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+         dataGrid1.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
          dataGrid1.PreviewMouseMove += Ctrl_PreviewMouseMove;
          dataGrid1.DragOver += DataGrid_DragOver;
          dataGrid1.Drop += DataGrid_Drop;
          dataGrid1.ContextMenuOpening += DataGrid1_ContextMenuOpening;
 
          treeViewGroups.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+         treeViewGroups.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
          treeViewGroups.PreviewMouseMove += Ctrl_PreviewMouseMove;
          treeViewGroups.DragEnter += TreeViewGroups_DragEnter;
          treeViewGroups.DragOver += TreeViewGroups_DragOver;
          treeViewGroups.Drop += TreeViewGroups_Drop;
 
          treeViewDeviceItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+         treeViewDeviceItems.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
          treeViewDeviceItems.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
          treeViewDeviceItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
          treeViewDeviceItems.DragEnter += TreeViewDeviceItems_DragEnter;
@@ -286,6 +289,10 @@ namespace Dali.DcaApp
                {
                   mVisibleDetailRow = null;
                }
+            }
+            else
+            {
+               mVisibleDetailRow = null;
             }
          }
       }
@@ -1003,11 +1010,16 @@ namespace Dali.DcaApp
 
       private void BackgroundWork_Completed(Object sender, RunWorkerCompletedEventArgs e)
       {
+         if (e.Error != null)
+         {
+            DcaAppMain.Instance.ActiveUI.ShowMessageBox(e.Error.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+         }
          IsEnabled = true;
       }
 
       /// <summary>
-      /// No catch here: exceptions end up in RunWorkerCompleted, which only re-enables the view.
+      /// No catch here: exceptions end up in RunWorkerCompleted, which shows them and re-enables
+      /// the view.
       /// </summary>
       private void StartCommissioning(Object sender, DoWorkEventArgs e)
       {

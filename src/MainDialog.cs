@@ -44,7 +44,10 @@ namespace Dali.DcaApp
 			toolBar.DragEnter += ToolBar_DragEnter;
 			mainFooter.DragEnter += Footer_DragEnter;
 
-			(Parent as FrameworkElement).SizeChanged += MainDialog_SizeChanged;
+			if (Parent != null)
+			{
+				(Parent as FrameworkElement).SizeChanged += MainDialog_SizeChanged;
+			}
 
 			StartProjectLoader();
 		}
@@ -128,7 +131,7 @@ namespace Dali.DcaApp
 					// Content height is the dialog height minus the toolbar, header and footer
 					// band. With a 60 px band, a 500 px dialog gives 440 px of content, and below
 					// the limit the content falls back to mMinContentHeight.
-					mContentView.Height = e.NewSize.Height > mMinContentHeight
+					mContentView.Height = e.NewSize.Height - mHeightOffset > mMinContentHeight
 						? e.NewSize.Height - mHeightOffset
 						: mMinContentHeight;
 				}
@@ -178,6 +181,12 @@ namespace Dali.DcaApp
 		/// <param name="theArguments"></param>
 		private void BackgroundWorker_LoadDataCompleted(object theWorker, RunWorkerCompletedEventArgs theArguments)
 		{
+			if (theArguments.Error != null)
+			{
+				ShowMessageBox(theArguments.Error.Message, Localization.XmlLangDictionary.Get(
+									 "DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
+
 			// The first view is attached only after loading, so it binds to the device once that
 			// device is initialized.
 			ContentView = CommissioningView; // Workaround

@@ -57,12 +57,14 @@ namespace Dali.DcaApp
             }
 
             dgScenes.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            dgScenes.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
             dgScenes.PreviewMouseMove += Ctrl_PreviewMouseMove;
             dgScenes.DragOver += DataGrid_DragOver;
             dgScenes.Drop += DataGrid_Drop;
             dgScenes.ContextMenuOpening += DataGrid_ContextMenuOpening;
 
             treeViewItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            treeViewItems.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
             treeViewItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
             treeViewItems.DragEnter += TreeViewItems_DragEnter;
             treeViewItems.Drop += TreeViewItems_Drop;
@@ -386,11 +388,16 @@ namespace Dali.DcaApp
         }
 
         /// <summary>
-        /// Test, Apply and Download all share this handler. It re-enables the toolbar that their
-        /// start methods disabled, so only one transfer runs at a time from the toolbar.
+        /// Test, Apply and Download all share this handler. It shows an error the worker threw and
+        /// re-enables the toolbar that their start methods disabled, so only one transfer runs at a
+        /// time from the toolbar.
         /// </summary>
         private void TransmitSceneData_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                DcaAppMain.Instance.ActiveUI.ShowMessageBox(e.Error.Message, Localization.XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             toolBar.IsEnabled = true;
         }
 

@@ -355,6 +355,10 @@ namespace Dali.DcaApp
         }
         private void TransmitTplData_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                DcaAppMain.Instance.ActiveUI.ShowMessageBox(e.Error.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             toolBar.IsEnabled = true;
         }
 
@@ -630,6 +634,10 @@ namespace Dali.DcaApp
                             theDevice.ActiveTemplate.IsDirty = true;
                         }
                     }
+                    catch (Exception ex)
+                    {
+                        DcaAppMain.Instance.ActiveUI.ShowMessageBox(ex.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                     finally
                     {
                         // The view is re-enabled even when loading or parsing throws.
@@ -685,8 +693,8 @@ namespace Dali.DcaApp
             DeviceWrapper theDevice = DataContext as DeviceWrapper;
             if (theDevice != null)
             {
-                // Export is offered only when the active template has more than one command.
-                e.CanExecute = theDevice.ActiveTemplate.Commands.Count > 1;
+                // Export is offered once the active template has a command.
+                e.CanExecute = theDevice.ActiveTemplate.Commands.Count > 0;
             }
             e.Handled = true;
         }
@@ -845,6 +853,10 @@ namespace Dali.DcaApp
 
         private void BackgroundWork_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                DcaAppMain.Instance.ActiveUI.ShowMessageBox(e.Error.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             IsEnabled = true;
         }
     }
