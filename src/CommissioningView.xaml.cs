@@ -70,22 +70,22 @@ namespace Dali.DcaApp
             DataContext = ((Parent as MainDialog).DataContext as DaliDcaVM).ActiveDevice;
          }
 
-         dataGrid1.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-         dataGrid1.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+         dataGrid1.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseButtonDown;
+         dataGrid1.PreviewMouseRightButtonDown += Ctrl_PreviewMouseButtonDown;
          dataGrid1.PreviewMouseMove += Ctrl_PreviewMouseMove;
          dataGrid1.DragOver += DataGrid_DragOver;
          dataGrid1.Drop += DataGrid_Drop;
          dataGrid1.ContextMenuOpening += DataGrid1_ContextMenuOpening;
 
-         treeViewGroups.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-         treeViewGroups.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+         treeViewGroups.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseButtonDown;
+         treeViewGroups.PreviewMouseRightButtonDown += Ctrl_PreviewMouseButtonDown;
          treeViewGroups.PreviewMouseMove += Ctrl_PreviewMouseMove;
          treeViewGroups.DragEnter += TreeViewGroups_DragEnter;
          treeViewGroups.DragOver += TreeViewGroups_DragOver;
          treeViewGroups.Drop += TreeViewGroups_Drop;
 
-         treeViewDeviceItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-         treeViewDeviceItems.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+         treeViewDeviceItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseButtonDown;
+         treeViewDeviceItems.PreviewMouseRightButtonDown += Ctrl_PreviewMouseButtonDown;
          treeViewDeviceItems.PreviewMouseRightButtonDown += TreeViewDeviceItems_PreviewMouseRightButtonDown;
          treeViewDeviceItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
          treeViewDeviceItems.DragEnter += TreeViewDeviceItems_DragEnter;
@@ -204,8 +204,8 @@ namespace Dali.DcaApp
                }
                else
                {
-                  Point d = e.GetPosition(sender as DataGrid);
-                  HitTestResult result = VisualTreeHelper.HitTest(sender as DataGrid, d);
+                  Point hitPoint = e.GetPosition(sender as DataGrid);
+                  HitTestResult result = VisualTreeHelper.HitTest(sender as DataGrid, hitPoint);
 
                   DataGridRow item = WpfUtils.FindAncestor<DataGridRow>(result.VisualHit);
                   if (item != null)
@@ -221,15 +221,15 @@ namespace Dali.DcaApp
                         {
                            // Only a DevECG payload is assigned, so rows dragged from the grid or
                            // groups dragged from the tree pass the check above but change nothing.
-                           DevECG theLight = infos.DraggedItem as DevECG;
-                           if (theLight != null)
+                           DevECG light = infos.DraggedItem as DevECG;
+                           if (light != null)
                            {
-                              device.AssignEcg(ecg, theLight);
+                              device.AssignEcg(ecg, light);
                               // With auto blink on, mode 4 is sent once the last free device ECG
                               // has been assigned and the device tree is empty.
                               if (infos.Src == treeViewDeviceItems && cbAutoBlink.SelectedIndex == 1 && treeViewDeviceItems.Items.Count == 0)
                               {
-                                 SwitchLight(4, theLight);
+                                 SwitchLight(4, light);
                               }
                            }
                         }
@@ -251,9 +251,9 @@ namespace Dali.DcaApp
       {
          if (dataGrid1.SelectedItem != null)
          {
-            ECG theEcg = dataGrid1.SelectedItem as ECG;
+            ECG ecg = dataGrid1.SelectedItem as ECG;
             var ecgContextMenu = Resources["ecgContextMenu"] as ContextMenu;
-            (ecgContextMenu.Items[ecgContextMenu.Items.Count - 2] as MenuItem).Visibility = theEcg.HasGroup ? Visibility.Visible : Visibility.Collapsed;
+            (ecgContextMenu.Items[ecgContextMenu.Items.Count - 2] as MenuItem).Visibility = ecg.HasGroup ? Visibility.Visible : Visibility.Collapsed;
             (ecgContextMenu.Items[ecgContextMenu.Items.Count - 1] as MenuItem).Visibility = Visibility.Collapsed;
          }
          else
@@ -314,7 +314,7 @@ namespace Dali.DcaApp
          }
       }
 
-      private void Ctrl_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+      private void Ctrl_PreviewMouseButtonDown(object sender, MouseButtonEventArgs e)
       {
          mStartPoint = e.GetPosition(null);
       }
@@ -340,8 +340,8 @@ namespace Dali.DcaApp
                // move starts a drag when the minimum is 4.
                if (Math.Abs(position.X - mStartPoint.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(position.Y - mStartPoint.Y) > SystemParameters.MinimumVerticalDragDistance)
                {
-                  Point d = e.GetPosition(sender as DependencyObject as IInputElement);
-                  HitTestResult result = VisualTreeHelper.HitTest(sender as Visual, d);
+                  Point hitPoint = e.GetPosition(sender as DependencyObject as IInputElement);
+                  HitTestResult result = VisualTreeHelper.HitTest(sender as Visual, hitPoint);
                   if (result != null && result.VisualHit != null)
                   {
                      if (sender is TreeView)
@@ -445,8 +445,8 @@ namespace Dali.DcaApp
          if (e.Data.GetDataPresent(typeof(DragInfo)))
          {
             DragInfo infos = e.Data.GetData(typeof(DragInfo)) as DragInfo;
-            Point d = e.GetPosition(sender as TreeView);
-            HitTestResult result = VisualTreeHelper.HitTest(sender as TreeView, d);
+            Point hitPoint = e.GetPosition(sender as TreeView);
+            HitTestResult result = VisualTreeHelper.HitTest(sender as TreeView, hitPoint);
 
             TreeViewItem item = WpfUtils.FindAncestor<TreeViewItem>(result.VisualHit);
             if (item != null)
@@ -818,9 +818,9 @@ namespace Dali.DcaApp
          {
             try
             {
-               using (var cnnctn = device.LConnection)
+               using (var connection = device.LConnection)
                {
-                  device.UpdateStatusData(cnnctn, sender as IProgressIndicator);
+                  device.UpdateStatusData(connection, sender as IProgressIndicator);
                }
             }
             catch (Exception ex)
@@ -950,18 +950,18 @@ namespace Dali.DcaApp
       private void CmdDeleteEcg_Execute(object sender, ExecutedRoutedEventArgs e)
       {
          var device = DataContext as DeviceWrapper;
-         var devInSysEcg = treeViewDeviceItems.SelectedItem as DevECG;
-         if (device != null && devInSysEcg != null &&
+         var deviceEcg = treeViewDeviceItems.SelectedItem as DevECG;
+         if (device != null && deviceEcg != null &&
             MessageBox.Show(Localization.XmlLangDictionary.Get("MSGBOX_TEXT_INITIALIZEECG", "Do you really want to delete this ECG?\nAfter initialization the ECG can be found via a new postinstalation only!"), Localization.XmlLangDictionary.Get("MSGBOX_TITLE_INITIALIZEECG", "Initialize ECG"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
          {
             try
             {
-               using (var cnnctn = device.LConnection)
+               using (var connection = device.LConnection)
                {
                   // Index is truncated to a byte for the command parameter.
-                  if (device.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.RemoveShortAdr, Param1 = (byte)devInSysEcg.Index, Param2 = 0 }, cnnctn))
+                  if (device.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.RemoveShortAdr, Param1 = (byte)deviceEcg.Index, Param2 = 0 }, connection))
                   {
-                     device.DeleteDeviceECG(devInSysEcg);
+                     device.DeleteDeviceECG(deviceEcg);
                   }
                }
             }
@@ -989,9 +989,9 @@ namespace Dali.DcaApp
          var device = DataContext as DeviceWrapper;
          try
          {
-            using (var cnnctn = device.LConnection)
+            using (var connection = device.LConnection)
             {
-               device.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.ConverterInhibit, Param1 = 0, Param2 = 0 }, cnnctn);
+               device.SendCommand(new ETSParameters.CommandProp() { Cmd = ETSParameters.DeviceCommand.ConverterInhibit, Param1 = 0, Param2 = 0 }, connection);
             }
          }
          catch (Exception ex)
@@ -1025,9 +1025,9 @@ namespace Dali.DcaApp
       {
          if (e.Argument is DeviceWrapper device)
          {
-            using (var cnnctn = device.LConnection)
+            using (var connection = device.LConnection)
             {
-               device.Commissioning(cnnctn, sender as IProgressIndicator);
+               device.Commissioning(connection, sender as IProgressIndicator);
             }
          }
       }
@@ -1038,20 +1038,20 @@ namespace Dali.DcaApp
          {
             try
             {
-               using (var cnnctn = device.LConnection)
+               using (var connection = device.LConnection)
                {
                   (sender as IProgressIndicator).LogMessage(Localization.XmlLangDictionary.Get("LOG_EXEC_NEWINSTALL", "Executing new install action"));
                   // InitEcgs runs only after the gateway accepted NewInstallation, so a rejected
                   // command leaves local data intact.
-                  if (device.SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.NewInstallation, Param1 = 0, Param2 = 0 }, cnnctn))
+                  if (device.SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.NewInstallation, Param1 = 0, Param2 = 0 }, connection))
                   {
                      device.InitEcgs();
 
                      // Waits up to 300 for the scan to finish, updating progress with the found
                      // count; synchronising only on success.
-                     if (device.WaitForAnswer(cnnctn, 300, sender as IProgressIndicator, Localization.XmlLangDictionary.Get("PROGRESS_FOUNDECG", "Found ECGs...({0})")))
+                     if (device.WaitForAnswer(connection, 300, sender as IProgressIndicator, Localization.XmlLangDictionary.Get("PROGRESS_FOUNDECG", "Found ECGs...({0})")))
                      {
-                        device.Synchronize(cnnctn, sender as IProgressIndicator);
+                        device.Synchronize(connection, sender as IProgressIndicator);
                      }
                   }
                }
@@ -1069,16 +1069,16 @@ namespace Dali.DcaApp
          {
             try
             {
-               using (var cnnctn = device.LConnection)
+               using (var connection = device.LConnection)
                {
                   (sender as IProgressIndicator).LogMessage(Localization.XmlLangDictionary.Get("LOG_EXEC_POSTINSTALL", "Executing new post-install action"));
-                  if (device.SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.PostInstallation, Param1 = 0, Param2 = 0 }, cnnctn))
+                  if (device.SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.PostInstallation, Param1 = 0, Param2 = 0 }, connection))
                   {
                      // The progress format uses {1} for found and {0} for removed, matching the
                      // argument order WaitForAnswer supplies.
-                     if (device.WaitForAnswer(cnnctn, 300, sender as IProgressIndicator, Localization.XmlLangDictionary.Get("PROGRESS_FOUNDECGPOST", "Found ECGs...({1})/Removed ECGs...({0})")))
+                     if (device.WaitForAnswer(connection, 300, sender as IProgressIndicator, Localization.XmlLangDictionary.Get("PROGRESS_FOUNDECGPOST", "Found ECGs...({1})/Removed ECGs...({0})")))
                      {
-                        device.Synchronize(cnnctn, sender as IProgressIndicator);
+                        device.Synchronize(connection, sender as IProgressIndicator);
                      }
                   }
                }
@@ -1096,10 +1096,10 @@ namespace Dali.DcaApp
          {
             try
             {
-               using (var cnnctn = device.LConnection)
+               using (var connection = device.LConnection)
                {
                   (sender as IProgressIndicator).LogMessage(Localization.XmlLangDictionary.Get("LOG_EXEC_SYNC", "Executing device synchronization action"));
-                  device.Synchronize(cnnctn, sender as IProgressIndicator);
+                  device.Synchronize(connection, sender as IProgressIndicator);
                }
             }
             catch (Exception)
@@ -1114,15 +1114,15 @@ namespace Dali.DcaApp
       /// mark the index with bit 0x40 or 0x80. E.g. index 5 in mode 2 sends 0x45, in mode 4 0x85.
       /// Other modes behave like 0.
       /// </summary>
-      private void SwitchLight(int theMode, DevECG theLight)
+      private void SwitchLight(int theMode, DevECG light)
       {
-         if (theLight != null)
+         if (light != null)
          {
             var device = DataContext as DeviceWrapper;
 
             try
             {
-               var cmd = new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.SetEcgValue, Param1 = (byte)theLight.Index, Param2 = 0 };
+               var cmd = new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.SetEcgValue, Param1 = (byte)light.Index, Param2 = 0 };
 
                if (theMode == 1)
                   cmd.Param2 = 255;

@@ -56,15 +56,15 @@ namespace Dali.DcaApp
                 this.DataContext = ((Parent as MainDialog).DataContext as DaliDcaVM).ActiveDevice;
             }
 
-            dgScenes.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            dgScenes.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            dgScenes.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseButtonDown;
+            dgScenes.PreviewMouseRightButtonDown += Ctrl_PreviewMouseButtonDown;
             dgScenes.PreviewMouseMove += Ctrl_PreviewMouseMove;
             dgScenes.DragOver += DataGrid_DragOver;
             dgScenes.Drop += DataGrid_Drop;
             dgScenes.ContextMenuOpening += DataGrid_ContextMenuOpening;
 
-            treeViewItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
-            treeViewItems.PreviewMouseRightButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+            treeViewItems.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseButtonDown;
+            treeViewItems.PreviewMouseRightButtonDown += Ctrl_PreviewMouseButtonDown;
             treeViewItems.PreviewMouseMove += Ctrl_PreviewMouseMove;
             treeViewItems.DragEnter += TreeViewItems_DragEnter;
             treeViewItems.Drop += TreeViewItems_Drop;
@@ -145,7 +145,7 @@ namespace Dali.DcaApp
             }
         }
 
-        private void Ctrl_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Ctrl_PreviewMouseButtonDown(object sender, MouseButtonEventArgs e)
         {
             mStartPoint = e.GetPosition(null);
         }
@@ -577,7 +577,7 @@ namespace Dali.DcaApp
         {
             if (sender is ComboBox && (sender as ComboBox).IsDropDownOpen)
             {
-                dgScenes.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseLeftButtonDown;
+                dgScenes.PreviewMouseLeftButtonDown -= Ctrl_PreviewMouseButtonDown;
                 dgScenes.PreviewMouseMove -= Ctrl_PreviewMouseMove;
             }
         }
@@ -590,7 +590,7 @@ namespace Dali.DcaApp
         {
             if (sender is ComboBox && (sender as ComboBox).IsDropDownOpen == false)
             {
-                dgScenes.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseLeftButtonDown;
+                dgScenes.PreviewMouseLeftButtonDown += Ctrl_PreviewMouseButtonDown;
                 dgScenes.PreviewMouseMove += Ctrl_PreviewMouseMove;
             }
         }
