@@ -210,11 +210,11 @@ namespace Dali.DcaApp
 					var data = backupStore != null ? backupStore.Data : null;
 					if (data != null)
 					{
-						var xmlNodeList = new XmlDocument();
+						var xmlDocument = new XmlDocument();
 						// The backup store bytes are read as UTF-16 text before parsing as XML.
 						var xml = Encoding.Unicode.GetString(data);
-						xmlNodeList.InnerXml = xml;
-						device.Initialize(xmlNodeList.DocumentElement, worker);
+						xmlDocument.InnerXml = xml;
+						device.Initialize(xmlDocument.DocumentElement, worker);
 					}
 				}
 				catch (Exception ex)

@@ -93,8 +93,8 @@ namespace Dali.DcaApp
                 {
                     return;
                 }
-                Point mPos = e.GetPosition(null);
-                var diff = Point.Subtract(mPos, mStartPoint);
+                Point mousePosition = e.GetPosition(null);
+                var diff = Point.Subtract(mousePosition, mStartPoint);
                 // A drag starts only after the mouse moves beyond the system drag threshold from
                 // the press point. A plain click therefore still selects or edits a cell.
                 if (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance ||
@@ -131,8 +131,8 @@ namespace Dali.DcaApp
 
             // The dragged row is selected so that it stays selected when the drag succeeds.
             dgTemplates.SelectedIndex = mDraggedRowIndex;
-            TplCmd row = dgTemplates.Items[mDraggedRowIndex] as TplCmd;
-            if (row == null)
+            TplCmd tplCmd = dgTemplates.Items[mDraggedRowIndex] as TplCmd;
+            if (tplCmd == null)
             {
                 mDraggedRowIndex = -1;
                 return;
@@ -145,10 +145,10 @@ namespace Dali.DcaApp
                 // DoDragDrop blocks until the drop completes or is cancelled. The Drop handler is
                 // attached only for this span, so drops not started from a row drag here are never
                 // processed.
-                DragDropEffects dropEffects = DragDrop.DoDragDrop(dgTemplates, row, dragEffect);
+                DragDropEffects dropEffects = DragDrop.DoDragDrop(dgTemplates, tplCmd, dragEffect);
                 if (dropEffects != DragDropEffects.None)
                 {
-                    dgTemplates.SelectedItem = row;
+                    dgTemplates.SelectedItem = tplCmd;
                 }
             }
             finally
@@ -189,7 +189,7 @@ namespace Dali.DcaApp
             // onto row 4 removes row 1, leaving 4 items, and Add puts it at index 4, so it ends up
             // last. Insert(4) would give the same result here, but this path keeps the last row
             // reachable as a target.
-            bool insertBefore = (rowIndex == dgTemplates.Items.Count - 1);
+            bool dropOnLastRow = (rowIndex == dgTemplates.Items.Count - 1);
 
             // Move the dragged row to the dropped location
             IList itemsSource = dgTemplates.ItemsSource as IList;
@@ -200,7 +200,7 @@ namespace Dali.DcaApp
             // the item lands where the target was under the cursor.
             itemsSource.RemoveAt(mDraggedRowIndex);
 
-            if (insertBefore)
+            if (dropOnLastRow)
             {
                 itemsSource.Add(value);
             }
@@ -323,19 +323,19 @@ namespace Dali.DcaApp
                     // other connection.
                     System.Threading.Thread.Sleep(500);
 
-                    using (DeviceConnection connection3 = theDevice.LConnection)
+                    using (DeviceConnection connection = theDevice.LConnection)
                     {
-                        ETSParameters.CommandProp theCommand2 = new ETSParameters.CommandProp();
-                        theCommand2.Cmd = ETSParameters.DeviceCommand.ColorSync;
-                        theCommand2.Param1 = 0;
-                        theCommand2.Param2 = 0;
+                        ETSParameters.CommandProp theCommand = new ETSParameters.CommandProp();
+                        theCommand.Cmd = ETSParameters.DeviceCommand.ColorSync;
+                        theCommand.Param1 = 0;
+                        theCommand.Param2 = 0;
 
-                        if (theDevice.SendCommand(theCommand2, connection3))
+                        if (theDevice.SendCommand(theCommand, connection))
                         {
                             // The dirty flag is cleared only when the device answers within the
                             // wait. A missing answer leaves the template marked for a later
                             // download.
-                            if (theDevice.WaitForAnswer(connection3, 180, worker as IProgressIndicator, Localization.XmlLangDictionary.Get("PROGRESS_PROGTPL", "Programming template...{0}")))
+                            if (theDevice.WaitForAnswer(connection, 180, worker as IProgressIndicator, Localization.XmlLangDictionary.Get("PROGRESS_PROGTPL", "Programming template...{0}")))
                             {
                                 theDevice.HasDirtyTemplate = false;
                             }
@@ -483,13 +483,13 @@ namespace Dali.DcaApp
 
         private void CmdTest_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            DeviceWrapper _device = DataContext as DeviceWrapper;
-            if (_device != null)
+            DeviceWrapper device = DataContext as DeviceWrapper;
+            if (device != null)
             {
                 TplCmd sel = dgTemplates.SelectedItem as TplCmd;
                 // Colour sync can't be tested. The function must also be valid with no group
                 // given.
-                if (sel != null && sel.CmdFunc != TplFunc.SyncColour && _device.ValidateTplFunc4Group(sel, null))
+                if (sel != null && sel.CmdFunc != TplFunc.SyncColour && device.ValidateTplFunc4Group(sel, null))
                 {
                     ProgressTask task = new ProgressTask((IProgressIndicator)DcaAppMain.Instance.ActiveUI.DataContext);
                     task.DoWork += (worker, param) =>
@@ -504,7 +504,7 @@ namespace Dali.DcaApp
                                 using (DeviceConnection connection = theDevice.LConnection)
                                 {
                                     // templates bitmask
-                                    byte[] nibbles = _device.ActiveTemplate.getMemberBytes();
+                                    byte[] memberBytes = device.ActiveTemplate.getMemberBytes();
 
                                     ETSParameters.CommandExtProp cmdExt = new ETSParameters.CommandExtProp();
                                     // The cast depends on TplFunc values matching DeviceExtCommand
@@ -512,8 +512,8 @@ namespace Dali.DcaApp
                                     cmdExt.CmdFunc = (ETSParameters.DeviceExtCommand)tplCmd.CmdFunc;
                                     cmdExt.Target = 0;	// Template
                                     cmdExt.ColorVal = Utils.ColorToProperty(tplCmd.CmdValue);
-                                    cmdExt.Index = nibbles[0];
-                                    cmdExt.MembersHi = nibbles[1];
+                                    cmdExt.Index = memberBytes[0];
+                                    cmdExt.MembersHi = memberBytes[1];
                                     theDevice.SendCommand(cmdExt, connection);
                                 }
                             }
@@ -534,24 +534,24 @@ namespace Dali.DcaApp
         }
         private void CmdTest_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            DeviceWrapper _device = DataContext as DeviceWrapper;
-            if (_device != null)
+            DeviceWrapper device = DataContext as DeviceWrapper;
+            if (device != null)
             {
                 TplCmd sel = dgTemplates.SelectedItem as TplCmd;
                 // Testing on the template needs at least one member checked in the tree.
-                e.CanExecute = (sel != null) && (sel.CmdFunc != TplFunc.SyncColour) && (_device.ActiveTemplate.HasMembers);
+                e.CanExecute = (sel != null) && (sel.CmdFunc != TplFunc.SyncColour) && (device.ActiveTemplate.HasMembers);
             }
             e.Handled = true;
         }
         private void CmdGroupTest_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            DeviceWrapper _device = DataContext as DeviceWrapper;
-            if (_device != null)
+            DeviceWrapper device = DataContext as DeviceWrapper;
+            if (device != null)
             {
                 TplCmd sel = dgTemplates.SelectedItem as TplCmd;
                 // e.Parameter is the group's Index from the tree item menu. It selects the group
                 // for validation and, as a byte, the target index.
-                if (sel != null && sel.CmdFunc != TplFunc.SyncColour && _device.ValidateTplFunc4Group(sel, _device.Groups[Convert.ToInt16(e.Parameter)]))
+                if (sel != null && sel.CmdFunc != TplFunc.SyncColour && device.ValidateTplFunc4Group(sel, device.Groups[Convert.ToInt16(e.Parameter)]))
                 {
                     ProgressTask task = new ProgressTask((IProgressIndicator)DcaAppMain.Instance.ActiveUI.DataContext);
                     task.DoWork += (worker, param) =>
@@ -563,7 +563,7 @@ namespace Dali.DcaApp
                         {
                             try
                             {
-                                using (DeviceConnection connection = _device.LConnection)
+                                using (DeviceConnection connection = device.LConnection)
                                 {
                                     ETSParameters.CommandExtProp cmdExt = new ETSParameters.CommandExtProp();
                                     cmdExt.CmdFunc = (ETSParameters.DeviceExtCommand)tplCmd.CmdFunc;
