@@ -210,11 +210,10 @@ namespace Dali.DcaApp
                   DataGridRow item = WpfUtils.FindAncestor<DataGridRow>(result.VisualHit);
                   if (item != null)
                   {
-                     ControllerItem ctrlItem = item.DataContext as ControllerItem;
+                     ECG ecg = item.DataContext as ECG;
 
-                     if (ctrlItem != null && ctrlItem is ECG)
+                     if (ecg != null)
                      {
-                        ECG ecg = ctrlItem as ECG;
                         // A drag from the grid counts only when dropped back on its own row; drops
                         // from the trees may land on any ECG row.
                         if (infos.Src != dataGrid1 || ecg == infos.DraggedItem)
@@ -340,7 +339,7 @@ namespace Dali.DcaApp
                // move starts a drag when the minimum is 4.
                if (Math.Abs(position.X - mStartPoint.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(position.Y - mStartPoint.Y) > SystemParameters.MinimumVerticalDragDistance)
                {
-                  Point hitPoint = e.GetPosition(sender as DependencyObject as IInputElement);
+                  Point hitPoint = e.GetPosition(sender as IInputElement);
                   HitTestResult result = VisualTreeHelper.HitTest(sender as Visual, hitPoint);
                   if (result != null && result.VisualHit != null)
                   {
@@ -464,8 +463,7 @@ namespace Dali.DcaApp
                         {
                            if (dragItem is ECG)
                            {
-                              ECG ecgToAssign = dragItem as ECG;
-                              (ctrlItem as Group).AddECG(ecgToAssign);
+                              (ctrlItem as Group).AddECG(dragItem as ECG);
                            }
                         }
                      }
@@ -484,8 +482,7 @@ namespace Dali.DcaApp
                         {
                            if (dragItem is ECG)
                            {
-                              ECG ecgToAssign = dragItem as ECG;
-                              (ctrlItem as ECG).Group.AddECG(ecgToAssign);
+                              (ctrlItem as ECG).Group.AddECG(dragItem as ECG);
                            }
                         }
                      }

@@ -157,10 +157,7 @@ namespace Dali.DcaApp
 			{
 				// The worker argument is the DataContext passed in RunWorkerAsync. With no active
 				// device, initialization is skipped and the load still completes.
-				var vm = param.Argument as DaliDcaVM;
-
-				var device = vm.ActiveDevice;
-				if (device != null)
+				if ((param.Argument as DaliDcaVM).ActiveDevice != null)
 				{
 					LoadProjectData(worker, param);
 				}
@@ -212,8 +209,7 @@ namespace Dali.DcaApp
 					{
 						var xmlDocument = new XmlDocument();
 						// The backup store bytes are read as UTF-16 text before parsing as XML.
-						var xml = Encoding.Unicode.GetString(data);
-						xmlDocument.InnerXml = xml;
+						xmlDocument.InnerXml = Encoding.Unicode.GetString(data);
 						device.Initialize(xmlDocument.DocumentElement, worker);
 					}
 				}

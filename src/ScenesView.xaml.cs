@@ -206,8 +206,7 @@ namespace Dali.DcaApp
                     SceneItem data = dgScenes.Items[mDraggedRowIndex] as SceneItem;
                     if (data != null)
                     {
-                        DragDropEffects finalDropEffect = DragDropEffects.Move;
-                        if (DragDrop.DoDragDrop(dgScenes, data, finalDropEffect) != DragDropEffects.None)
+                        if (DragDrop.DoDragDrop(dgScenes, data, DragDropEffects.Move) != DragDropEffects.None)
                         {
                             dgScenes.SelectedItem = data;
                             e.Handled = true;
@@ -238,7 +237,6 @@ namespace Dali.DcaApp
         /// </summary>
         private void DataGrid_Drop(object sender, DragEventArgs e)
         {
-            int index = WpfUtils.GetDataGridRowIndex(dgScenes, e.GetPosition);
             if (mIsDragging)
             {
                 bool isGroup = e.Data.GetDataPresent(typeof(Group));
@@ -265,8 +263,7 @@ namespace Dali.DcaApp
         /// </summary>
         private void DataGrid_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
-            int index = WpfUtils.GetDataGridRowIndex(dgScenes);
-            e.Handled = index < 0;
+            e.Handled = WpfUtils.GetDataGridRowIndex(dgScenes) < 0;
         }
 
         private void DataGridCell_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -286,7 +283,7 @@ namespace Dali.DcaApp
             if (fe is DataGrid)
                 item = (fe as DataGrid).SelectedItem as SceneItem;
             else
-                item = (e.OriginalSource as FrameworkElement).DataContext as SceneItem;
+                item = fe.DataContext as SceneItem;
 
             if (item != null)
             {
@@ -309,7 +306,7 @@ namespace Dali.DcaApp
             if (fe is DataGrid)
                 item = (fe as DataGrid).SelectedItem as SceneItem;
             else
-                item = (e.OriginalSource as FrameworkElement).DataContext as SceneItem;
+                item = fe.DataContext as SceneItem;
 
             // The colour dialog is offered only when colour is not kept and the colour type is RGB
             // or a later enum value. None also fails this check.
@@ -504,7 +501,7 @@ namespace Dali.DcaApp
                             // This matches the rule in CmdColor_CanExecute.
                             if (sceneItem.IsColorItem && sceneItem.ColorValue.CurrentType != ColorValueType.None && sceneItem.ColorValue.CurrentType >= ColorValueType.RGB)
                             {
-                                dev.SendCommand(new ETSParameters.CommandExtProp { CmdFunc = Utils.ToDeviceExtCommand(sceneItem.ColorValue.CurrentType), Target = (byte)2, ColorVal = Utils.ColorToProperty(sceneItem.ColorValue), Index = (byte)sceneItem.ItemIndex, MembersHi = 0x00 }, conn);
+                                dev.SendCommand(new ETSParameters.CommandExtProp { CmdFunc = Utils.ToDeviceExtCommand(sceneItem.ColorValue.CurrentType), Target = 2, ColorVal = Utils.ColorToProperty(sceneItem.ColorValue), Index = (byte)sceneItem.ItemIndex, MembersHi = 0x00 }, conn);
                             }
                         }
                     }

@@ -93,8 +93,7 @@ namespace Dali.DcaApp
                 {
                     return;
                 }
-                Point mousePosition = e.GetPosition(null);
-                var diff = Point.Subtract(mousePosition, mStartPoint);
+                var diff = Point.Subtract(e.GetPosition(null), mStartPoint);
                 // A drag starts only after the mouse moves beyond the system drag threshold from
                 // the press point. A plain click therefore still selects or edits a cell.
                 if (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance ||
@@ -141,11 +140,10 @@ namespace Dali.DcaApp
             try
             {
                 dgTemplates.Drop += new DragEventHandler(DataGrid_Drop);
-                DragDropEffects dragEffect = DragDropEffects.Move;
                 // DoDragDrop blocks until the drop completes or is cancelled. The Drop handler is
                 // attached only for this span, so drops not started from a row drag here are never
                 // processed.
-                DragDropEffects dropEffects = DragDrop.DoDragDrop(dgTemplates, tplCmd, dragEffect);
+                DragDropEffects dropEffects = DragDrop.DoDragDrop(dgTemplates, tplCmd, DragDropEffects.Move);
                 if (dropEffects != DragDropEffects.None)
                 {
                     dgTemplates.SelectedItem = tplCmd;
@@ -248,7 +246,7 @@ namespace Dali.DcaApp
         void TplMember_Click(object sender, RoutedEventArgs e)
         {
             CheckBox chkMember = sender as CheckBox;
-            int nIndex = Convert.ToInt32((chkMember.DataContext as Group).Index);
+            int nIndex = (chkMember.DataContext as Group).Index;
             (comboTplItems.SelectedItem as Tpl).SetMember(nIndex, chkMember.IsChecked);
             e.Handled = true;
         }
@@ -268,7 +266,7 @@ namespace Dali.DcaApp
             }
             else
             {
-                tplCmd = (e.OriginalSource as FrameworkElement).DataContext as TplCmd;
+                tplCmd = ctrl.DataContext as TplCmd;
             }
 
             if (tplCmd != null)
@@ -296,7 +294,7 @@ namespace Dali.DcaApp
             }
             else
             {
-                tplCmd = (e.OriginalSource as FrameworkElement).DataContext as TplCmd;
+                tplCmd = ctrl.DataContext as TplCmd;
             }
             // Colour picking is offered only for colour functions.
             e.CanExecute = (tplCmd != null) ? tplCmd.IsColorFunc : false;
