@@ -69,7 +69,7 @@ namespace Dali.DcaApp.Tests
 			}
 		}
 
-		/// <summary>Job: dropping a group into the scene (DataGrid_Drop).</summary>
+		/// <summary>Dropping a group into the scene (DataGrid_Drop).</summary>
 		[Fact]
 		public void DropGroup_AddsItem_MarksSceneDirty()
 		{
@@ -83,7 +83,7 @@ namespace Dali.DcaApp.Tests
 			Assert.True(dev.HasDirtyScene);
 		}
 
-		/// <summary>Jobs: Download (TransmitSceneData) then Test (ExecuteSceneTest), which keeps a KeepValue item's level; Test before any download is refused.</summary>
+		/// <summary>Download (TransmitSceneData) then Test (ExecuteSceneTest), which keeps a KeepValue item's level; Test before any download is refused.</summary>
 		[Fact]
 		public void DownloadThenTest_PutsStoredLevelOnGroupBallasts()
 		{
@@ -106,7 +106,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(0x0000FFu, fixture.Gateway.Ballasts[1].Colour);
 		}
 
-		/// <summary>Job: Apply settings (ApplySceneSettings) with SetBoth, KeepValue and KeepColor on a colour item.</summary>
+		/// <summary>Apply settings (ApplySceneSettings) with SetBoth, KeepValue and KeepColor on a colour item.</summary>
 		[Fact]
 		public void ApplySettings_ColourItem_HonoursKeepValueAndKeepColor()
 		{
@@ -138,7 +138,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(0x00FF00u, ballast.Colour);
 		}
 
-		/// <summary>Job: Delete item (CmdDeleteItem_Execute) after a download makes the scene dirty again.</summary>
+		/// <summary>Delete item (CmdDeleteItem_Execute) after a download makes the scene dirty again.</summary>
 		[Fact]
 		public void DeleteItem_RemovesSelected_MarksSceneDirty()
 		{

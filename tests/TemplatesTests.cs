@@ -75,7 +75,7 @@ namespace Dali.DcaApp.Tests
 			}
 		}
 
-		/// <summary>Jobs: Add, Insert, Copy and Delete keep the device-wide TplCmdCount.</summary>
+		/// <summary>Add, Insert, Copy and Delete keep the device-wide TplCmdCount.</summary>
 		[Fact]
 		public void AddInsertCopyDelete_KeepTplCmdCount()
 		{
@@ -95,7 +95,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(3, dev.TplCmdCount);
 		}
 
-		/// <summary>Rule: adding stops at MAX_TPL_COMMANDS over all templates, and a delete allows one more.</summary>
+		/// <summary>Adding stops at MAX_TPL_COMMANDS over all templates, and a delete allows one more.</summary>
 		[Fact]
 		public void Add_AtMaxTplCommands_IsStopped()
 		{
@@ -116,7 +116,7 @@ namespace Dali.DcaApp.Tests
 			Assert.True(CanAdd(dev));
 		}
 
-		/// <summary>Jobs: Sort by time and Sort by function.</summary>
+		/// <summary>Sort by time and Sort by function.</summary>
 		[Fact]
 		public void Sort_ByTimeThenByFunction_OrdersCommands()
 		{
@@ -136,7 +136,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(new[] { morning, evening, colour }, dev.ActiveTemplate.Commands);
 		}
 
-		/// <summary>Job: members set with SetMember (TplMember_Click) give the member bytes.</summary>
+		/// <summary>Members set with SetMember (TplMember_Click) give the member bytes.</summary>
 		[Fact]
 		public void SetMember_Groups1And9_GiveMemberBytes()
 		{
@@ -152,7 +152,7 @@ namespace Dali.DcaApp.Tests
 			Assert.False(tpl.HasMembers);
 		}
 
-		/// <summary>Job: Test on the template's members (CmdTest_Execute, target 0).</summary>
+		/// <summary>Test on the template's members (CmdTest_Execute, target 0).</summary>
 		[Fact]
 		public void TestOnMembers_SetValue50_ReachesMemberBallastsOnly()
 		{
@@ -168,7 +168,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(new byte[] { 127, 127, 0 }, fixture.Gateway.Ballasts.Select(b => b.Level));
 		}
 
-		/// <summary>Job: Test on one group (CmdGroupTest_Execute, target 2).</summary>
+		/// <summary>Test on one group (CmdGroupTest_Execute, target 2).</summary>
 		[Fact]
 		public void TestOnGroup_SetColour_ReachesThatGroupOnly()
 		{
@@ -183,7 +183,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(new uint[] { 0, 0x123456, 0 }, fixture.Gateway.Ballasts.Select(b => b.Colour));
 		}
 
-		/// <summary>Job: Download (Download_Click) programs the templates and clears the dirty flag.</summary>
+		/// <summary>Download (Download_Click) programs the templates and clears the dirty flag.</summary>
 		[Fact]
 		public void Download_ProgramsTemplates_ClearsDirty()
 		{
@@ -220,7 +220,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(new byte[] { 1, 2, 2, 1, 7, 30, 17, 0, 1, 2, 3, 4, 5 }, fixture.Gateway.Templates[2]);
 		}
 
-		/// <summary>Jobs: Export (CmdExport_Execute) then Import into another template (CmdImport_Execute).</summary>
+		/// <summary>Export (CmdExport_Execute) then Import into another template (CmdImport_Execute).</summary>
 		[Fact]
 		public void ExportImport_OtherTemplate_SameCommandsAndCount()
 		{
@@ -255,7 +255,7 @@ namespace Dali.DcaApp.Tests
 			return string.Join("|", theTpl.Commands.Select(c => $"{c.CmdTime} {c.CmdFunc} {c.CmdValue} {c.CmdFadeTime.VFadeTime} {c.CmdFadeTime.CFadeTime} {c.CmdWeekdays}"));
 		}
 
-		/// <summary>Rule: the fade-time combos select by position in Enum.GetValues order.</summary>
+		/// <summary>The fade-time combos select by position in Enum.GetValues order.</summary>
 		[Fact]
 		public void EnumToIndex_FadeTimes_GiveComboPositions()
 		{
@@ -266,7 +266,7 @@ namespace Dali.DcaApp.Tests
 			Assert.Equal(15, TplUtils.VEnum2Index(ValueFadeIn.Fade90_5s));
 		}
 
-		/// <summary>Rule: a colour function needs a colour ECG in the group, or in a member group of the active template.</summary>
+		/// <summary>A colour function needs a colour ECG in the group, or in a member group of the active template.</summary>
 		[Fact]
 		public void ValidateTplFunc4Group_ColourFunction_NeedsColourEcg()
 		{
